@@ -1,0 +1,23 @@
+using Launcher.Core.Models;
+using Launcher.Core.Json;
+using System.Text.Json;
+
+namespace Launcher.Infrastructure;
+
+/// <summary>
+/// Immutable snapshot of the environment for a diagnostic report; DetectedGamePaths may be empty
+/// when no game install is found.
+/// </summary>
+internal sealed record DiagnosticDetails(
+    DateTimeOffset CreatedAt,
+    string LauncherVersion,
+    string ApiBaseUrl,
+    string OperatingSystem,
+    string OsArchitecture,
+    string ProcessArchitecture,
+    string Framework,
+    string ExecutablePath,
+    string ApplicationDirectory,
+    string[] DetectedGamePaths,
+    bool SteamRunning,
+    bool DayZRunning);
