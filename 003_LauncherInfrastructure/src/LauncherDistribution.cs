@@ -1,0 +1,7 @@
+namespace Launcher.Infrastructure;
+
+public enum LauncherDistribution
+{
+    Direct,
+    MicrosoftStore
+}
