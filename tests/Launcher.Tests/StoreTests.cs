@@ -61,7 +61,8 @@ public class StoreTests
         Assert.Equal(1, changed);
         Assert.Equal(("Survivor", true, false, false), (loaded.PlayerName, loaded.DoLogs, loaded.SkipIntro, loaded.Borderless));
         File.WriteAllText(path, "{ not json");
-        Assert.Equal(("", true), (new LauncherSettingsStore(path).Current.PlayerName, new LauncherSettingsStore(path).Current.SkipIntro));
+        var defaults = new LauncherSettingsStore(path).Current;
+        Assert.Equal(("", true), (defaults.PlayerName, defaults.SkipIntro));
         Assert.True((await store.LoadAsync()).ForceRealLaunch);
     }
 
