@@ -8,18 +8,15 @@ namespace Launcher.Infrastructure;
 /// </summary>
 public sealed class StaticServerListJoinResolver
 {
-    private readonly ServerCatalogueCache? _cache;
+    private readonly ServerCatalogueCache _cache;
 
     public StaticServerListJoinResolver(ServerCatalogueCache? cache = null)
     {
-        _cache = cache;
+        _cache = cache ?? new ServerCatalogueCache();
     }
 
     public async Task<LaunchManifest?> ResolveAsync(string serverId, CancellationToken ct = default)
     {
-        if (_cache is null)
-            return null;
-
         var snapshot = await _cache.LoadCompactAsync(ct);
         var server = snapshot.Catalogue.FirstOrDefault(item => string.Equals(item.Id, serverId, StringComparison.Ordinal));
         if (server?.Endpoint is not { } endpoint)

@@ -25,6 +25,7 @@ public sealed class JoinRig : IDisposable
     public readonly Collect<WorkshopDownloadProgress> Progress = new();
     public readonly LauncherSettingsStore Settings;
     private string? _manifestJson;
+    public string? ConfigJson;
 
     public JoinRig() => Settings = new LauncherSettingsStore(Dir.File("settings.json"));
 
@@ -48,16 +49,20 @@ public sealed class JoinRig : IDisposable
         m.ServerId, m.GameId, m.Fields.Host, m.Fields.Port, m.Fields.Password, m.Fields.Mods, m.ExpiresAt, m.KeyId, m.Algorithm, m.Signature
     }, JsonSerializerOptions.Web);
 
-    public GameLaunchOrchestrator Orchestrator(ServerCatalogueCache? cache = null, string? steamRoot = null)
+    public GameLaunchOrchestrator Orchestrator(ServerCatalogueCache? cache = null, string? steamRoot = null, IWorkshopContentService? workshop = null)
     {
         var api = new PlatformApiClient("http://api.test", new HttpClient(new StubHandler(request =>
-            request.RequestUri!.AbsolutePath == "/api/servers/srv-1/launch-manifest" && _manifestJson is not null
-                ? StubHandler.Json(_manifestJson) : new HttpResponseMessage(HttpStatusCode.NotFound))));
+            request.RequestUri!.AbsolutePath switch
+            {
+                "/api/servers/srv-1/launch-manifest" when _manifestJson is not null => StubHandler.Json(_manifestJson),
+                PlatformApiClient.ConfigPath when ConfigJson is not null => StubHandler.Json(ConfigJson),
+                _ => new HttpResponseMessage(HttpStatusCode.NotFound)
+            })));
         var logger = new FileDiagnosticLogger(Dir.File("launcher.log"));
         IGameInstallDetector[] detectors = steamRoot is null ? [] : [new SteamGameInstallDetector("dayz", steamRoot)];
         return new GameLaunchOrchestrator(api, Verifier, [new GameLaunchAdapter("dayz", Settings), new GameLaunchAdapter("arma3", Settings)],
-            new SafeProcessLauncher(logger), logger, installDetectors: detectors,
-            staticJoinResolver: cache is null ? null : new StaticServerListJoinResolver(cache));
+            new SafeProcessLauncher(logger), logger, workshop is null ? null : [workshop], detectors,
+            staticJoinResolver: new StaticServerListJoinResolver(cache ?? new ServerCatalogueCache(Dir.File("servers-cache.json"))));
     }
 
     public string Log => File.ReadAllText(Dir.File("launcher.log"));
@@ -124,6 +129,47 @@ public class GameLaunchOrchestratorTests
 
         Assert.Equal(["-connect=eu.example.net", "-port=2302", "-password=hunter2", "-name=Survivor", "-mod=@CF", "-skipIntro", "-noSplash", "-window"],
             File.ReadAllLines(Path.Combine(game, "args.txt")));
+    }
+
+    /// <summary>The caller's workshop service: the project holds none.</summary>
+    private sealed class Workshop(params WorkshopDownloadProgress[] steps) : IWorkshopContentService
+    {
+        public string GameId => "dayz";
+
+        public async IAsyncEnumerable<WorkshopDownloadProgress> EnsureModsAsync(IReadOnlyList<ModReference> mods, [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellationToken)
+        {
+            foreach (var step in steps)
+            {
+                await Task.Yield();
+                yield return step;
+            }
+        }
+
+        public Task<IReadOnlyList<ModReference>> GetMissingModsAsync(IReadOnlyList<ModReference> mods, CancellationToken cancellationToken) =>
+            Task.FromResult(mods);
+    }
+
+    [Fact]
+    public async Task Workshop_mods_are_checked_or_downloaded_as_the_config_says()
+    {
+        using var rig = new JoinRig();
+        rig.Serve(rig.Sign(JoinRig.Manifest()));
+        const string missing = "Missing 1 workshop mod(s): CF (1559212036). Install or update them in Steam, then retry.";
+
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => rig.Orchestrator(workshop: new Workshop()).LaunchServerAsync("srv-1", true));
+        Assert.Equal(missing, refused.Message);
+        var joined = await rig.Orchestrator(workshop: new Workshop()).LaunchServerAsync("srv-1", false, rig.Progress);
+        Assert.Equal("eu.example.net:2302", joined.ConnectSummary);
+        Assert.Equal(new WorkshopDownloadProgress("", "missing", null, missing), Assert.Single(rig.Progress.Items));
+
+        rig.ConfigJson = """{"features":{"workshopDownloads":true}}""";
+        rig.Progress.Items.Clear();
+        var done = new WorkshopDownloadProgress("1559212036", "done", 100, "CF ready");
+        await rig.Orchestrator(workshop: new Workshop(done)).LaunchServerAsync("srv-1", false, rig.Progress);
+        Assert.Equal([done], rig.Progress.Items);
+        var failed = await Assert.ThrowsAsync<InvalidOperationException>(() => rig.Orchestrator(
+            workshop: new Workshop(new WorkshopDownloadProgress("1559212036", "failed", null, "Download failed: disk full"))).LaunchServerAsync("srv-1", false));
+        Assert.Equal("Download failed: disk full", failed.Message);
     }
 }
 
