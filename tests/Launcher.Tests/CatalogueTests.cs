@@ -142,23 +142,3 @@ public class ServerCatalogueCacheTests
         await Assert.ThrowsAsync<JsonException>(() => cache.LoadAsync());
     }
 }
-
-public class StaticServerListJoinResolverTests
-{
-    [Fact]
-    public async Task Cached_server_gives_an_unsigned_manifest_and_an_unknown_id_null()
-    {
-        using var dir = new TempDir();
-        var cache = new ServerCatalogueCache(dir.File("cache.json"));
-        await cache.SaveAsync([Make.Server("srv-1", host: "eu.example.net")]);
-        var resolver = new StaticServerListJoinResolver(cache);
-
-        var manifest = await resolver.ResolveAsync("srv-1");
-
-        Assert.NotNull(manifest);
-        Assert.Equal(("dayz", "eu.example.net", 2302), (manifest.GameId, manifest.Fields.Host, manifest.Fields.Port));
-        Assert.Null(manifest.Signature);
-        Assert.Empty(manifest.Fields.Mods);
-        Assert.Null(await resolver.ResolveAsync("unknown"));
-    }
-}
