@@ -58,7 +58,6 @@ public sealed class LauncherSettingsStore
 
     public async Task SaveAsync(LauncherSettings settings, CancellationToken ct = default)
     {
-        settings.Borderless = false;
         Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
         var tmp = _path + ".tmp";
         await using (var stream = File.Create(tmp))

@@ -59,7 +59,7 @@ public class StoreTests
         var loaded = new LauncherSettingsStore(path).Current;
 
         Assert.Equal(1, changed);
-        Assert.Equal(("Survivor", true, false, false), (loaded.PlayerName, loaded.DoLogs, loaded.SkipIntro, loaded.Borderless));
+        Assert.Equal(("Survivor", true, false, true), (loaded.PlayerName, loaded.DoLogs, loaded.SkipIntro, loaded.Borderless));
         File.WriteAllText(path, "{ not json");
         var defaults = new LauncherSettingsStore(path).Current;
         Assert.Equal(("", true), (defaults.PlayerName, defaults.SkipIntro));
