@@ -47,8 +47,7 @@ public sealed class RecentServersStore
     {
         if (!File.Exists(_path)) return [];
         var raw = await File.ReadAllTextAsync(_path, ct);
-        var values = JsonSerializer.Deserialize<List<string>>(raw, InfrastructureJsonContext.Default.ListString) ?? [];
-        return values;
+        return JsonSerializer.Deserialize<List<string>>(raw, InfrastructureJsonContext.Default.ListString) ?? [];
     }
 
     /// <summary>

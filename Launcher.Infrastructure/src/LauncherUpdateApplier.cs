@@ -90,7 +90,7 @@ public sealed class LauncherUpdateApplier
         var buffer = new byte[81920];
         long readTotal = 0;
         int read;
-        while ((read = await input.ReadAsync(buffer.AsMemory(0, buffer.Length), ct)) > 0)
+        while ((read = await input.ReadAsync(buffer, ct)) > 0)
         {
             await output.WriteAsync(buffer.AsMemory(0, read), ct);
             readTotal += read;

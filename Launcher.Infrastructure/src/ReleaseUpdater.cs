@@ -7,7 +7,7 @@ namespace Launcher.Infrastructure;
 /// <summary>
 /// Launcher update checker and platform artifact applier.
 /// </summary>
-public sealed class ReleaseUpdater : Launcher.Core.Abstractions.IUpdater
+public sealed class ReleaseUpdater : IUpdater
 {
     private readonly PlatformApiClient _api;
     private readonly IDiagnosticLogger _logger;
@@ -20,7 +20,7 @@ public sealed class ReleaseUpdater : Launcher.Core.Abstractions.IUpdater
         _logger = logger;
         _currentVersion = currentVersion ?? LauncherVersion.Current;
         // The applier is created once per updater and shares its logger.
-        _applier = new LauncherUpdateApplier(logger, null);
+        _applier = new LauncherUpdateApplier(logger);
     }
 
     public void SetBaseUrl(string baseUrl)

@@ -80,8 +80,7 @@ public sealed class ServerCatalogueCache
         // Estimate a row ceiling from the cached document's byte size
         // (~300 bytes per row), capped at one million rows.
         var maximumRows = (int)Math.Min(1_000_000L, stream.Length / 300L);
-        var document = await Launcher.Core.Models.CatalogueJsonStreamReader.ReadAsync(
-            stream, maximumRows, null, ct);
+        var document = await CatalogueJsonStreamReader.ReadAsync(stream, maximumRows, null, ct);
         // A file with no server array is treated as corrupt rather than as an empty catalogue.
         if (!document.FoundCatalogueArray)
             throw new JsonException("Catalogue cache did not contain a server array.");
