@@ -1,7 +1,3 @@
-using Launcher.Core.Models;
-using Launcher.Core.Json;
-using System.Text.Json;
-
 namespace Launcher.Infrastructure;
 
 /// <summary>

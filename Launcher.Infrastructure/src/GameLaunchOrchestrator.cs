@@ -1,4 +1,3 @@
-using System.Linq;
 using Launcher.Api;
 using Launcher.Core.Abstractions;
 using Launcher.Core.Models;

@@ -1,6 +1,4 @@
 using System.Text.Json;
-using Launcher.Core.Abstractions;
-using Launcher.Core.Models;
 
 namespace Launcher.Infrastructure;
 

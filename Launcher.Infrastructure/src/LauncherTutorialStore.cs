@@ -1,5 +1,3 @@
-using Launcher.Core.Abstractions;
-
 namespace Launcher.Infrastructure;
 
 public sealed class LauncherTutorialStore

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Linq;
 using Launcher.Core.Platform;
 using Microsoft.Win32;
 

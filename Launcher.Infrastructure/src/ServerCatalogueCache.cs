@@ -1,4 +1,3 @@
-using Launcher.Core.Abstractions;
 using Launcher.Core.Models;
 using System.Text.Json;
 
