@@ -36,10 +36,10 @@ public static class CatalogueSearch
             {
                 // The indexer cannot throw, because the Recent view only admits items that have a
                 // rank in recentRanks.
-                int index = recentRanks[left.Id].CompareTo(recentRanks[right.Id]);
-                if (index != 0)
+                int byRecency = recentRanks[left.Id].CompareTo(recentRanks[right.Id]);
+                if (byRecency != 0)
                 {
-                    return index;
+                    return byRecency;
                 }
             }
             else if (filter.View == CatalogueView.All
@@ -61,10 +61,10 @@ public static class CatalogueSearch
                 return primary;
             }
 
-            int name = StringComparer.OrdinalIgnoreCase.Compare(left.Name, right.Name);
+            int byName = StringComparer.OrdinalIgnoreCase.Compare(left.Name, right.Name);
             // The Id tie-break makes the ordering total. Without it, equal rows could be evicted
             // or ordered differently from run to run.
-            return name != 0 ? name : StringComparer.Ordinal.Compare(left.Id, right.Id);
+            return byName != 0 ? byName : StringComparer.Ordinal.Compare(left.Id, right.Id);
         });
         // The comparer is inverted, so the heap's root is the worst-ranked item in display order.
         // Dequeuing after each overflow leaves the best maxResults items, and memory stays bounded
