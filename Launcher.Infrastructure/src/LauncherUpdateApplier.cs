@@ -58,7 +58,7 @@ public sealed class LauncherUpdateApplier
         ZipFile.ExtractToDirectory(zipPath, stageDir, overwriteFiles: true);
         var stagedExe = Path.Combine(stageDir, exeName);
         if (!File.Exists(stagedExe))
-            throw new InvalidOperationException("Staged zip does not contain DayZPlatform.Launcher.exe");
+            throw new InvalidOperationException($"Staged zip does not contain {exeName}");
         progress?.Report(0.95);
 
         var pid = Environment.ProcessId;
