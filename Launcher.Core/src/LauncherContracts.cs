@@ -10,9 +10,6 @@ public sealed record WorkshopInstalledMod(
     bool IsSubscribed,
     bool IsInstalled);
 
-
-
-
 public sealed record WorkshopModPlanItem(
     string WorkshopId,
     string Name,
